@@ -26,7 +26,7 @@ namespace BrameDex.Tests
 
             var manifest = await transport.Fetch("/config.json", parse, CancellationToken.None);
             Assert.Equal("1.0.2", manifest.version);
-            Assert.Equal(new[] { "1.0.1", "1.0.2" }, manifest.ValidatedPatches().Select(p => p.version));
+            Assert.Equal(new[] { "1.0.1", "1.0.2" }, manifest.patches.Select(p => p.version));
             await transport.Fetch("/config.json", parse, CancellationToken.None);
             Assert.Equal(new[] { "update1.example ", "update2.example ", "update2.example " }, hosts.Asked);
         }
