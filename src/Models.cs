@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Web.Script.Serialization;
-using System.Windows;
 
 namespace BrameDex
 {
