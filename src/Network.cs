@@ -116,11 +116,11 @@ namespace BrameDex
                     using (var input = await response.Content.ReadAsStreamAsync())
                     using (var output = new MemoryStream())
                     {
-                        var buffer = new byte[16384]; int count2;
-                        while ((count2 = await Read(input, buffer, token).ConfigureAwait(false)) > 0)
+                        var buffer = new byte[16384]; int n;
+                        while ((n = await Read(input, buffer, token).ConfigureAwait(false)) > 0)
                         {
-                            if (output.Length + count2 > 4 * 1024 * 1024) throw new InvalidDataException("Cấu hình quá lớn.");
-                            output.Write(buffer, 0, count2);
+                            if (output.Length + n > 4 * 1024 * 1024) throw new InvalidDataException("Cấu hình quá lớn.");
+                            output.Write(buffer, 0, n);
                         }
                         var result = parse(output.ToArray()); Prefer(url); Trace("manifest OK " + new Uri(url).Host); return result;
                     }
